@@ -167,8 +167,7 @@ namespace Tweet_SQL_Config
                 // installer again starts from a clean database. A new procedure or function must
                 // be added here too. Otherwise a second run fails on its CREATE because the name
                 // already exists, and the assembly drop below fails because a module still
-                // references the assembly. The list also drops two names that this installer never
-                // creates.
+                // references the assembly.
                 sql_command =
                     "IF EXISTS (SELECT * FROM sys.objects WHERE name = N'tweet_usr_show' AND type=N'PC')" +
                     "    DROP PROCEDURE tweet_usr_show;\r\n" +
@@ -811,6 +810,24 @@ namespace Tweet_SQL_Config
                 runSQL(conn, sql_command);
 
                 installLog("Installed tweet_util_shortenUrl");
+
+                sql_command = "CREATE PROCEDURE [tweet_acc_update_profile_image]\r\n" +
+                    "\t                    @image_path [nvarchar](4000),\r\n" +
+                    "\t                    @xml [xml] OUTPUT\r\n" +
+                    "                        WITH EXECUTE AS CALLER\r\n" +
+                    "                        AS\r\n" +
+                    "                        EXTERNAL NAME [Tweet-SQL].[StoredProcedures].[tweet_acc_update_profile_image]";
+                runSQL(conn, sql_command);
+                installLog("Installed tweet_acc_update_profile_image");
+
+                sql_command = "CREATE PROCEDURE [tweet_acc_update_profile_background_image]\r\n" +
+                    "\t                    @image_path [nvarchar](4000),\r\n" +
+                    "\t                    @xml [xml] OUTPUT\r\n" +
+                    "                        WITH EXECUTE AS CALLER\r\n" +
+                    "                        AS\r\n" +
+                    "                        EXTERNAL NAME [Tweet-SQL].[StoredProcedures].[tweet_acc_update_profile_background_image]";
+                runSQL(conn, sql_command);
+                installLog("Installed tweet_acc_update_profile_background_image");
 
                 installLog("-------------------------------------------------------------------------");
                 installLog("-------------------------------------------------------------------------");

@@ -661,7 +661,7 @@ public class StoredProcedures
             fs.Read(imageBytes, 0, (int)fs.Length);
             fs.Close();
 
-            HttpWebRequest oHttpWebRequest = Tweet.tweetLogin(url, imageBytes.ToString());
+            HttpWebRequest oHttpWebRequest = Tweet.tweetLogin(url, Path.GetFileName(image_path), imageBytes);
             XmlDocument xmlDoc = Tweet.tweetSendRequest(oHttpWebRequest);
             xml = Tweet.tweetPrepareXmlOutputParameter(xmlDoc);
             Tweet.tweetResultSet(xmlDoc, "account_update_profile_background_image");
@@ -1731,7 +1731,7 @@ public class StoredProcedures
             fs.Read(imageBytes, 0, (int)fs.Length);
             fs.Close();
 
-            HttpWebRequest oHttpWebRequest = Tweet.tweetLogin(path, imageBytes.ToString());
+            HttpWebRequest oHttpWebRequest = Tweet.tweetLogin(path, Path.GetFileName(image_path), imageBytes);
             XmlDocument xmlDoc = Tweet.tweetSendRequest(oHttpWebRequest);
             xml = Tweet.tweetPrepareXmlOutputParameter(xmlDoc);
             Tweet.tweetResultSet(xmlDoc, "account_update_profile_image");
