@@ -39,8 +39,9 @@ class Example
         object result = method.Invoke(null, values);
         foreach (ParameterInfo parameter in parameters)
         {
+            object value = values[parameter.Position];
             if (parameter.IsOut)
-                Console.WriteLine("@" + parameter.Name + " = " + (values[parameter.Position] ?? "NULL"));
+                Console.WriteLine("@" + parameter.Name + " = " + (value is SqlXml ? ((SqlXml)value).Value : value ?? "NULL"));
         }
         Console.WriteLine("return: " + Convert.ToString(result, CultureInfo.InvariantCulture));
         return 0;
