@@ -78,7 +78,7 @@ public class TweetLibTests
         Assert.Equal("ABCDE-12345", Tweet.tweetRegistryRead("license_key"));
     }
 
-    public static void login(string user, string password)
+    internal static void login(string user, string password)
     {
         Assert.Equal(0, StoredProcedures.tweet_cfg_loginDetails(user, password).Value);
     }
@@ -86,7 +86,7 @@ public class TweetLibTests
     /// <summary>
     /// Runs a procedure, checks its return value and returns what it sent through the pipe.
     /// </summary>
-    public static string sent(Func<SqlInt32> procedure, int expected = 0)
+    internal static string sent(Func<SqlInt32> procedure, int expected = 0)
     {
         StringWriter output = new StringWriter();
         TextWriter console = Console.Out;
@@ -105,7 +105,7 @@ public class TweetLibTests
     /// <summary>
     /// The texts of the nodes that path selects, one a line.
     /// </summary>
-    public static string xpath(SqlXml xml, string path)
+    internal static string xpath(SqlXml xml, string path)
     {
         XmlDocument xmlDoc = new XmlDocument();
         xmlDoc.LoadXml(xml.Value);
