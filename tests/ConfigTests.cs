@@ -97,13 +97,29 @@ public class ConfigTests
     }
 
     [Fact]
-    public void FirstRunWritesTheMarkerButNoTrialKey()
+    public void StartRunsTheFirstRunCheckThenOpensTheMainWindow()
     {
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Host.Folder, "config"));
         Tweet.tweetRegistryWrite("license_key", "1234567890");
         Tweet.tweetRegistryWrite("tweet_sql_version", "2.0");
-        object license = Activator.CreateInstance(typeof(Form1).Assembly.GetType("Tweet_SQL_Config.TweetLicense"), true);
-        license.GetType().GetMethod("isFirstRun").Invoke(license, null);
+        bool opened = false;
+        int ticks = 0;
+        Timer timer = new Timer();
+        timer.Tick += delegate
+        {
+            if (++ticks > 100)
+                Application.ExitThread();
+            foreach (Form1 form1 in new ArrayList(Application.OpenForms).OfType<Form1>())
+            {
+                opened = form1.Visible;
+                form1.Close();
+            }
+        };
+        timer.Start();
+        typeof(Form1).Assembly.EntryPoint.Invoke(null, null);
+        timer.Stop();
+        Assert.True(opened);
+        // The marker is written, and no trial key, since the licensing stand-in refuses.
         Assert.NotEmpty(Directory.GetFiles(Path.Combine(Host.Folder, "config"), "*tweetsql_v2.0", SearchOption.AllDirectories));
         Assert.Equal("1234567890", Tweet.tweetRegistryRead("license_key"));
     }
