@@ -11,13 +11,13 @@ using Xunit;
 /// <summary>
 /// Drives the config program's windows under Xvfb against stubs/SqlServer, as a user would.
 /// </summary>
+[Collection("stand-ins")]
 public class ConfigTests
 {
     readonly string installLocation = Path.Combine(Host.Folder, "install") + Path.DirectorySeparatorChar;
 
     public ConfigTests()
     {
-        Host.Init();
         // The product's setup lays out install_location like this.
         Directory.CreateDirectory(installLocation + "resources");
         string bin = AppDomain.CurrentDomain.BaseDirectory;

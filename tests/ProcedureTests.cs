@@ -8,13 +8,13 @@ using static TweetLibTests;
 /// Each group of procedures through stubs/Twitter, checked on the xml that comes back and on what
 /// a later call reads. Each test uses its own pair of users, since the stand-in keeps its state.
 /// </summary>
+[Collection("stand-ins")]
 public class ProcedureTests
 {
     SqlXml xml;
 
     public ProcedureTests()
     {
-        Host.Init();
         StoredProcedures.tweet_cfg_resultset_send(0);
     }
 

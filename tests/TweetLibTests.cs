@@ -10,11 +10,11 @@ using Xunit;
 /// The rules that every procedure rests on: settings, authenticated requests, HTTP errors and the
 /// output modes, through the procedures and stubs/Twitter.
 /// </summary>
+[Collection("stand-ins")]
 public class TweetLibTests
 {
     public TweetLibTests()
     {
-        Host.Init();
         Tweet.tweetRegistryWrite("no_type_array", "0");
         login("alice", "secret");
     }
