@@ -74,8 +74,8 @@ public class ProcedureTests
         login("bob", "hunter2");
         StoredProcedures.tweet_msg_direct_messages(null, out xml);
         Assert.Contains("hi bob", xpath(xml, "/direct-messages/direct_message/text"));
-        StoredProcedures.tweet_msg_new("alice", "hi alice", out xml);
-        Assert.Equal("alice", xpath(xml, "/direct_message/recipient/screen_name"));
+        StoredProcedures.tweet_msg_new("alice", "hi alice & 100% +1", out xml);
+        Assert.Equal("alice|hi alice & 100% +1", xpath(xml, "/direct_message/recipient/screen_name") + "|" + xpath(xml, "/direct_message/text"));
 
         login("carol", "pass3");
         Assert.Contains("(403) Forbidden", sent(() => StoredProcedures.tweet_msg_destroy(id, out xml), -1));
@@ -141,12 +141,12 @@ public class ProcedureTests
         StoredProcedures.tweet_acc_rate_limit_status(out xml);
         Assert.Equal(hits - 1, int.Parse(xpath(xml, "/hash/remaining-hits")));
 
-        StoredProcedures.tweet_acc_update_location("Paris", out xml);
-        Assert.Equal("Paris", xpath(xml, "/user/location"));
+        StoredProcedures.tweet_acc_update_location("Paris & Lyon", out xml);
+        Assert.Equal("Paris & Lyon", xpath(xml, "/user/location"));
         StoredProcedures.tweet_acc_update_delivery_device("SMS", out xml);
         Assert.Equal("sms", xpath(xml, "/user/delivery_device"));
-        StoredProcedures.tweet_acc_update_profile("Carol C", "carol@example.org", "http://carol.example.org", null, "about me", out xml);
-        Assert.Equal("Carol C|http://carol.example.org|Paris|about me",
+        StoredProcedures.tweet_acc_update_profile("Carol & C", "carol+tw@example.org", "http://carol.example.org/?a=1&b=2", null, "R&D + QA", out xml);
+        Assert.Equal("Carol & C|http://carol.example.org/?a=1&b=2|Paris & Lyon|R&D + QA",
             xpath(xml, "/user/name") + "|" + xpath(xml, "/user/url") + "|" + xpath(xml, "/user/location") + "|" + xpath(xml, "/user/description"));
         StoredProcedures.tweet_acc_update_profile_colors(null, "333", null, "ddeeff", null, out xml);
         Assert.Equal("333 ddeeff", xpath(xml, "/user/profile_text_color") + " " + xpath(xml, "/user/profile_sidebar_fill_color"));
@@ -213,11 +213,13 @@ public class ProcedureTests
         Assert.Equal(0, StoredProcedures.tweet_hlp_downtime_schedule(out xml).Value);
         Assert.Equal("false", xpath(xml, "/hash/scheduled"));
 
-        string longUrl = "http://example.com/a/long/path/to/shorten?x=1", shortUrl, again;
+        string longUrl = "http://example.com/a/long/path/to/shorten?x=1&y=2", shortUrl, again;
         Assert.Equal(0, StoredProcedures.tweet_util_shortenUrl(longUrl, out shortUrl).Value);
         Assert.StartsWith("http://tinyurl.com/", shortUrl);
         StoredProcedures.tweet_util_shortenUrl(longUrl, out again);
         Assert.Equal(shortUrl, again);
+        StoredProcedures.tweet_util_shortenUrl("http://example.com/a/long/path/to/shorten?x=1&y=3", out again);
+        Assert.NotEqual(shortUrl, again);
         Assert.Equal(1, StoredProcedures.tweet_util_shortenUrl("http://example.com/", out again).Value);
         Assert.Equal("http://example.com/", again);
     }

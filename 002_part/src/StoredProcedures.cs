@@ -230,7 +230,7 @@ public class StoredProcedures
         {
             string url = "http://twitter.com/account/update_location.xml";
 
-            HttpWebRequest oHttpWebRequest = Tweet.tweetLogin(url, "location=" + location);
+            HttpWebRequest oHttpWebRequest = Tweet.tweetLogin(url, "location=" + Utility.UrlEncode(location));
             XmlDocument xmlDoc = Tweet.tweetSendRequest(oHttpWebRequest);
             xml = Tweet.tweetPrepareXmlOutputParameter(xmlDoc);
             Tweet.tweetResultSet(xmlDoc, "account_update_location");
@@ -330,7 +330,7 @@ public class StoredProcedures
                 short_url = long_url;
             else
             {
-                WebRequest oWebRequest = WebRequest.Create("http://tinyurl.com/api-create.php?url=" + long_url);
+                WebRequest oWebRequest = WebRequest.Create("http://tinyurl.com/api-create.php?url=" + Utility.UrlEncode(long_url));
                 WebResponse webResp = oWebRequest.GetResponse();
                 using (StreamReader sr = new StreamReader(webResp.GetResponseStream()))
                 {
@@ -872,27 +872,27 @@ public class StoredProcedures
             string requestData = "";
             if (name.Length > 0)
             {
-                requestData += "name=" + name;
+                requestData += "name=" + Utility.UrlEncode(name);
             }
             if (email.Length > 0)
             {
                 if (!Utility.IsEmail(email))
                     throw new Exception("@email does not contain a valid email address.");
-                requestData += "&email=" + email;
+                requestData += "&email=" + Utility.UrlEncode(email);
             }
             if (profile_url.Length > 0)
             {
                 if (!Utility.IsUrl(profile_url))
                     throw new Exception("@profile_url doe snot contain a valid url.");
-                requestData += "&url=" + profile_url;
+                requestData += "&url=" + Utility.UrlEncode(profile_url);
             }
             if (location.Length > 0)
             {
-                requestData += "&location=" + location;
+                requestData += "&location=" + Utility.UrlEncode(location);
             }
             if (description.Length > 0)
             {
-                requestData += "&description=" + description;
+                requestData += "&description=" + Utility.UrlEncode(description);
             }
             if (requestData.StartsWith("&"))
             {
@@ -1102,7 +1102,7 @@ public class StoredProcedures
                 SqlContext.Pipe.Send("Warning, sent message was longer than 140 characters.");
             }
 
-            HttpWebRequest oHttpWebRequest = Tweet.tweetLogin(url, "user=" + user_id_or_nick + "&text=" + message);
+            HttpWebRequest oHttpWebRequest = Tweet.tweetLogin(url, "user=" + user_id_or_nick + "&text=" + Utility.UrlEncode(message));
             XmlDocument xmlDoc = Tweet.tweetSendRequest(oHttpWebRequest);
             xml = Tweet.tweetPrepareXmlOutputParameter(xmlDoc);
             Tweet.tweetResultSet(xmlDoc, "direct_messages_new");

@@ -830,12 +830,12 @@ namespace TwitterStub
             return new Response(200, "application/atom+xml; charset=utf-8", "<?xml version=\"1.0\" encoding=\"UTF-8\"?>\n" + sb);
         }
 
-        // The long URL is all of the query after "url=" (the code does not escape it).
+        // The long URL is the query's url parameter.
         static Response TinyUrl(Request r)
         {
-            int at = ("&" + r.RawQuery).IndexOf("&url=");
-            string longUrl = at < 0 ? "" : Uri.UnescapeDataString(r.RawQuery.Substring(at + 4));
-            ThrowIf(longUrl == "", 400, "url is required");
+            string longUrl;
+            r.Args.TryGetValue("url", out longUrl);
+            ThrowIf(string.IsNullOrEmpty(longUrl), 400, "url is required");
             if (!ShortUrls.ContainsKey(longUrl))
             {
                 ShortUrls[longUrl] = (0x1000 + ShortUrls.Count).ToString("x", Inv);
