@@ -1,6 +1,6 @@
 namespace Tweet_SQL_Config
 {
-    partial class @remove
+    partial class remove
     {
         /// <summary>
         /// Required designer variable.
@@ -28,7 +28,7 @@ namespace Tweet_SQL_Config
         /// </summary>
         private void InitializeComponent()
         {
-            System.ComponentModel.ComponentResourceManager resources = new System.ComponentModel.ComponentResourceManager(typeof(@remove));
+            System.ComponentModel.ComponentResourceManager resources = new System.ComponentModel.ComponentResourceManager(typeof(remove));
             this.textBox1 = new System.Windows.Forms.TextBox();
             this.cancelBtn = new System.Windows.Forms.Button();
             this.removeBtn = new System.Windows.Forms.Button();
