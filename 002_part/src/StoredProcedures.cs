@@ -34,7 +34,7 @@ public class StoredProcedures
             SqlContext.Pipe.Send("Usage: EXEC dbo.tweet_usr_show 'sampleuser', null, null;");
             SqlContext.Pipe.Send("       EXEC dbo.tweet_usr_show null, '?email=test@example.com', null;");
             xml = null;
-            return (SqlInt32)(-1);
+            return -1;
         }
 
         try
@@ -57,7 +57,7 @@ public class StoredProcedures
         {
             SqlContext.Pipe.Send("Error: " + e.Message);
             xml = null;
-            return (SqlInt32)(-1);
+            return -1;
         }
     }
 
@@ -84,7 +84,7 @@ public class StoredProcedures
         {
             SqlContext.Pipe.Send("Error: " + e.Message);
             xml = null;
-            return (SqlInt32)(-1);
+            return -1;
         }
     }
 
@@ -118,7 +118,7 @@ public class StoredProcedures
         {
             SqlContext.Pipe.Send("Error: " + e.Message);
             xml = null;
-            return (SqlInt32)(-1);
+            return -1;
         }
     }
 
@@ -147,7 +147,7 @@ public class StoredProcedures
         {
             SqlContext.Pipe.Send("Error: " + e.Message);
             xml = null;
-            return (SqlInt32)(-1);
+            return -1;
         }
     }
 
@@ -172,7 +172,7 @@ public class StoredProcedures
         catch (Exception e)
         {
             SqlContext.Pipe.Send("Error: " + e.Message);
-            return (SqlInt32)(-1);
+            return -1;
         }
     }
 
@@ -211,7 +211,7 @@ public class StoredProcedures
         {
             SqlContext.Pipe.Send("Error: " + e.Message);
             xml = null;
-            return (SqlInt32)(-1);
+            return -1;
         }
     }
 
@@ -240,7 +240,7 @@ public class StoredProcedures
         {
             SqlContext.Pipe.Send("Error: " + e.Message);
             xml = null;
-            return (SqlInt32)(-1);
+            return -1;
         }
     }
 
@@ -267,7 +267,7 @@ public class StoredProcedures
         {
             SqlContext.Pipe.Send("Error: " + e.Message);
             xml = null;
-            return (SqlInt32)(-1);
+            return -1;
         }
     }
 
@@ -306,7 +306,7 @@ public class StoredProcedures
             SqlContext.Pipe.Send("Error: " + e.Message);
             SqlContext.Pipe.Send("Error: " + e.StackTrace);
             xml = null;
-            return (SqlInt32)(-1);
+            return -1;
         }
     }
 
@@ -372,7 +372,7 @@ public class StoredProcedures
         {
             SqlContext.Pipe.Send("Error: " + e.Message);
             xml = null;
-            return (SqlInt32)(-1);
+            return -1;
         }
     }
 
@@ -404,7 +404,7 @@ public class StoredProcedures
         {
             SqlContext.Pipe.Send("Error: " + e.Message);
             xml = null;
-            return (SqlInt32)(-1);
+            return -1;
         }
     }
 
@@ -427,18 +427,18 @@ public class StoredProcedures
             {
                 SqlContext.Pipe.Send("The resultset_send parameter must not be null"
                     );
-                return (SqlInt32)(-1);
+                return -1;
             }
-            if (resultset_send != (int)0
-                && resultset_send != (int)1
-                && resultset_send != (int)2
+            if (resultset_send != 0
+                && resultset_send != 1
+                && resultset_send != 2
                 )
             {
                 SqlContext.Pipe.Send("The resultset_send parameter must be one of the following values...");
                 SqlContext.Pipe.Send("0     :       Disables the sending of resultsets. Only the @xml output variable is used to return results.");
                 SqlContext.Pipe.Send("1     :       Sends the resultset broken up logically into tables. (often multiple resultsets).");
                 SqlContext.Pipe.Send("2     :       Send a single-column resultset containing the returned xml.");
-                return (SqlInt32)(-1);
+                return -1;
             }
 
             Tweet.tweetRegistryWrite("resultset_send", resultset_send.ToString());
@@ -448,7 +448,7 @@ public class StoredProcedures
         catch (Exception e)
         {
             SqlContext.Pipe.Send("Error: " + e.Message);
-            return (SqlInt32)(-1);
+            return -1;
         }
     }
 
@@ -485,7 +485,7 @@ public class StoredProcedures
         {
             SqlContext.Pipe.Send("Error: " + e.Message);
             xml = null;
-            return (SqlInt32)(-1);
+            return -1;
         }
     }
 
@@ -510,7 +510,7 @@ public class StoredProcedures
         {
             SqlContext.Pipe.Send("Error: " + e.Message);
             xml = null;
-            return (SqlInt32)(-1);
+            return -1;
         }
     }
 
@@ -543,7 +543,7 @@ public class StoredProcedures
         {
             xml = null;
             SqlContext.Pipe.Send("Error: " + e.Message);
-            return (SqlInt32)(-1);
+            return -1;
         }
     }
 
@@ -587,7 +587,7 @@ public class StoredProcedures
         {
             SqlContext.Pipe.Send("Error: " + e.Message);
             xml = null;
-            return (SqlInt32)(-1);
+            return -1;
         }
     }
 
@@ -620,7 +620,7 @@ public class StoredProcedures
         {
             SqlContext.Pipe.Send("Error: " + e.Message);
             xml = null;
-            return (SqlInt32)(-1);
+            return -1;
         }
     }
 
@@ -672,7 +672,7 @@ public class StoredProcedures
         {
             SqlContext.Pipe.Send("Error: " + e.Message);
             xml = null;
-            return (SqlInt32)(-1);
+            return -1;
         }
     }
 
@@ -705,7 +705,7 @@ public class StoredProcedures
         {
             SqlContext.Pipe.Send("Error: " + e.Message);
             xml = null;
-            return (SqlInt32)(-1);
+            return -1;
         }
     }
 
@@ -737,7 +737,7 @@ public class StoredProcedures
         {
             SqlContext.Pipe.Send("Error: " + e.Message);
             xml = null;
-            return (SqlInt32)(-1);
+            return -1;
         }
     }
 
@@ -768,7 +768,7 @@ public class StoredProcedures
         {
             SqlContext.Pipe.Send("Error: " + e.Message);
             xml = null;
-            return (SqlInt32)(-1);
+            return -1;
         }
     }
 
@@ -815,7 +815,7 @@ public class StoredProcedures
 
             string url = "http://twitter.com/account/update_profile_colors.xml";
 
-            HttpWebRequest oHttpWebRequest = Tweet.tweetLogin(url, requestData.ToString());
+            HttpWebRequest oHttpWebRequest = Tweet.tweetLogin(url, requestData);
             XmlDocument xmlDoc = Tweet.tweetSendRequest(oHttpWebRequest);
             xml = Tweet.tweetPrepareXmlOutputParameter(xmlDoc);
             Tweet.tweetResultSet(xmlDoc, "account_update_profile_colors");
@@ -825,7 +825,7 @@ public class StoredProcedures
         {
             SqlContext.Pipe.Send("Error: " + e.Message);
             xml = null;
-            return (SqlInt32)(-1);
+            return -1;
         }
     }
 
@@ -908,7 +908,7 @@ public class StoredProcedures
         {
             SqlContext.Pipe.Send("Error: " + e.Message);
             xml = null;
-            return (SqlInt32)(-1);
+            return -1;
         }
     }
 
@@ -941,7 +941,7 @@ public class StoredProcedures
         {
             SqlContext.Pipe.Send("Error: " + e.Message);
             xml = null;
-            return (SqlInt32)(-1);
+            return -1;
         }
     }
 
@@ -972,7 +972,7 @@ public class StoredProcedures
         {
             SqlContext.Pipe.Send("Error: " + e.Message);
             xml = null;
-            return (SqlInt32)(-1);
+            return -1;
         }
     }
 
@@ -996,7 +996,7 @@ public class StoredProcedures
         catch (Exception e)
         {
             SqlContext.Pipe.Send("Error: " + e.Message);
-            return (SqlInt32)(-1);
+            return -1;
         }
     }
 
@@ -1024,7 +1024,7 @@ public class StoredProcedures
         {
             SqlContext.Pipe.Send("Error: " + e.Message);
             xml = null;
-            return (SqlInt32)(-1);
+            return -1;
         }
     }
 
@@ -1033,7 +1033,7 @@ public class StoredProcedures
         string user_id_or_nick)
     {
 
-        SqlInt32 returnVal = (SqlInt32)(-1);
+        SqlInt32 returnVal = -1;
 
         user_id_or_nick = user_id_or_nick ?? "";
         try
@@ -1068,7 +1068,7 @@ public class StoredProcedures
             }
             else
                 throw new Exception("SqlContext is not available.");
-            returnVal = (SqlInt32)0;
+            returnVal = 0;
         }
         catch (Exception e)
         {
@@ -1112,7 +1112,7 @@ public class StoredProcedures
         {
             SqlContext.Pipe.Send("Error: " + e.Message);
             xml = null;
-            return (SqlInt32)(-1);
+            return -1;
         }
     }
 
@@ -1155,7 +1155,7 @@ public class StoredProcedures
         {
             SqlContext.Pipe.Send("Error: " + e.Message);
             xml = null;
-            return (SqlInt32)(-1);
+            return -1;
         }
     }
 
@@ -1199,7 +1199,7 @@ public class StoredProcedures
         {
             SqlContext.Pipe.Send("Error: " + e.Message);
             xml = null;
-            return (SqlInt32)(-1);
+            return -1;
         }
     }
 
@@ -1222,7 +1222,7 @@ public class StoredProcedures
             SqlContext.Pipe.Send("Usage: EXEC dbo.tweet_sts_show 12345, null;");
             SqlContext.Pipe.Send("       EXEC dbo.tweet_sts_show 12345, @xml;");
             xml = null;
-            return (SqlInt32)(-1);
+            return -1;
         }
         try
         {
@@ -1237,7 +1237,7 @@ public class StoredProcedures
         {
             SqlContext.Pipe.Send("Error: " + e.Message);
             xml = null;
-            return (SqlInt32)(-1);
+            return -1;
         }
     }
 
@@ -1276,7 +1276,7 @@ public class StoredProcedures
         {
             SqlContext.Pipe.Send("Error: " + e.Message);
             xml = null;
-            return (SqlInt32)(-1);
+            return -1;
         }
     }
 
@@ -1306,7 +1306,7 @@ public class StoredProcedures
         {
             SqlContext.Pipe.Send("Error: " + e.Message);
             xml = null;
-            return (SqlInt32)(-1);
+            return -1;
         }
     }
 
@@ -1318,7 +1318,7 @@ public class StoredProcedures
         string user_id_or_nick)
     {
 
-        SqlInt32 returnVal = (SqlInt32)(-1);
+        SqlInt32 returnVal = -1;
 
         user_id_or_nick = user_id_or_nick ?? "";
         try
@@ -1353,7 +1353,7 @@ public class StoredProcedures
             }
             else
                 throw new Exception("SqlContext is not available.");
-            returnVal = (SqlInt32)0;
+            returnVal = 0;
         }
         catch (Exception e)
         {
@@ -1392,7 +1392,7 @@ public class StoredProcedures
         {
             SqlContext.Pipe.Send("Error: " + e.Message);
             xml = null;
-            return (SqlInt32)(-1);
+            return -1;
         }
     }
 
@@ -1424,7 +1424,7 @@ public class StoredProcedures
         {
             SqlContext.Pipe.Send("Error: " + e.Message);
             xml = null;
-            return (SqlInt32)(-1);
+            return -1;
         }
     }
 
@@ -1447,16 +1447,16 @@ public class StoredProcedures
             {
                 SqlContext.Pipe.Send("The no_type_array parameter must not be null"
                     );
-                return (SqlInt32)(-1);
+                return -1;
             }
-            if (no_type_array != (int)0
-                && no_type_array != (int)1
+            if (no_type_array != 0
+                && no_type_array != 1
                 )
             {
                 SqlContext.Pipe.Send("The no_type_array parameter must be one of the following values...");
                 SqlContext.Pipe.Send("0     :       The type array table is returned with the resultset(s).");
                 SqlContext.Pipe.Send("1     :       The type array table is omitted from the resultset(s).");
-                return (SqlInt32)(-1);
+                return -1;
             }
 
             Tweet.tweetRegistryWrite("no_type_array", no_type_array.ToString());
@@ -1466,7 +1466,7 @@ public class StoredProcedures
         catch (Exception e)
         {
             SqlContext.Pipe.Send("Error: " + e.Message);
-            return (SqlInt32)(-1);
+            return -1;
         }
     }
 
@@ -1526,7 +1526,7 @@ public class StoredProcedures
         {
             SqlContext.Pipe.Send("Error: " + e.Message);
             xml = null;
-            return (SqlInt32)(-1);
+            return -1;
         }
 
     }
@@ -1560,7 +1560,7 @@ public class StoredProcedures
         {
             SqlContext.Pipe.Send("Error: " + e.Message);
             xml = null;
-            return (SqlInt32)(-1);
+            return -1;
         }
     }
 
@@ -1591,7 +1591,7 @@ public class StoredProcedures
         {
             SqlContext.Pipe.Send("Error: " + e.Message);
             xml = null;
-            return (SqlInt32)(-1);
+            return -1;
         }
     }
 
@@ -1636,7 +1636,7 @@ public class StoredProcedures
         {
             SqlContext.Pipe.Send("Error: " + e.Message);
             xml = null;
-            return (SqlInt32)(-1);
+            return -1;
         }
     }
 
@@ -1673,7 +1673,7 @@ public class StoredProcedures
         {
             SqlContext.Pipe.Send("Error: " + e.Message);
             xml = null;
-            return (SqlInt32)(-1);
+            return -1;
         }
     }
 
@@ -1689,12 +1689,12 @@ public class StoredProcedures
         try
         {
             Tweet.tweetRegistryWrite("http_request_timeout", milliSeconds.ToString());
-            return (SqlInt32)0;
+            return 0;
         }
         catch (Exception e)
         {
             SqlContext.Pipe.Send("Error: " + e.Message);
-            return (SqlInt32)(-1);
+            return -1;
         }
     }
 
@@ -1741,7 +1741,7 @@ public class StoredProcedures
         {
             SqlContext.Pipe.Send("Error: " + e.Message);
             xml = null;
-            return (SqlInt32)(-1);
+            return -1;
         }
     }
 

@@ -36,7 +36,7 @@ public class TweetSQL
         {
             SqlContext.Pipe.Send("Error: " + e.Message);
             xml = null;
-            return (SqlInt32)(-1);
+            return -1;
         }
     }
 }
